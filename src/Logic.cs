@@ -54,9 +54,9 @@ namespace NekoUsbEject {
             string[] u = { "KB", "MB", "GB", "TB" };
             double v = b; int i = -1;
             // Divides at least once and stops at TB. Example: 16008609792 / 1024³ ≈ 14.9, giving
-            // "14.9 GB". Values under 10 keep one decimal place.
+            // "14.9 GB". Values under 100 keep one decimal place.
             do { v /= 1024; i++; } while (v >= 1024 && i < u.Length - 1);
-            return (v < 10 ? v.ToString("0.0") : v.ToString("0")) + " " + u[i];
+            return (v < 100 ? v.ToString("0.0") : v.ToString("0")) + " " + u[i];
         }
 
         /// <summary>「E: 仕事のUSB（14.9 GB）」。名前は決めた名前、なければボリュームラベル。</summary>
