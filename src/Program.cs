@@ -63,12 +63,14 @@ namespace NekoUsbEject {
         /// <summary>開くたびに作り直す：USB ドライブ、「終了」。</summary>
         internal static void Fill() {
             menu.Items.Clear();
-            var usb = Win.Drives().Where(d => d.Usb).ToList();
+            var usb = UsbDrives();
             foreach (var d in usb) { var dd = d; menu.Items.Add(Name(d), null, (s, e) => Eject(dd)); }
             if (usb.Count == 0) menu.Items.Add("USB ドライブはありません").Enabled = false;
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("終了", null, (s, e) => Application.Exit());
         }
+
+        static List<Drive> UsbDrives() { return Win.Drives().Where(d => d.Usb).ToList(); }
 
         internal static void Eject(Drive d) {
             string err;
@@ -80,7 +82,7 @@ namespace NekoUsbEject {
 
         /// <summary>ホットキー：USB ドライブが1つならそれをはずす。ほかはカーソルの所にメニュー。</summary>
         internal static void OnHotkey() {
-            var usb = Win.Drives().Where(d => d.Usb).ToList();
+            var usb = UsbDrives();
             if (usb.Count == 1) Eject(usb[0]);
             else menu.Show(Cursor.Position);
         }
