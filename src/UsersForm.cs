@@ -16,6 +16,7 @@ namespace NekoUsbEject {
         readonly Label reason = new Label(), hint = new Label();
         readonly FlowLayoutPanel list = new FlowLayoutPanel();
         readonly Button all = new Button(), again = new Button(), admin = new Button(), cancel = new Button();
+        readonly ToolTip tip = new ToolTip();
 
         public UsersForm(Drive drive, int vetoType) {
             d = drive; veto = vetoType;
@@ -72,6 +73,7 @@ namespace NekoUsbEject {
             admin.Visible = !Program.Elevated;
             KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) Close(); };
             FormClosed += (s, e) => Program.Trim();
+            Disposed += (s, e) => tip.Dispose();
             // The sample form fills its own fake rows, so it must not run a real scan.
             Shown += (s, e) => { if (!sample) Rescan(); };
             reason.Text = Logic.Veto(veto);
@@ -102,13 +104,14 @@ namespace NekoUsbEject {
             all.Enabled = again.Enabled = !b;
             // A null msg leaves the list as it is; Fill relies on this before rebuilding the list
             // itself.
-            if (msg != null) { list.Controls.Clear(); list.Controls.Add(new Label { Text = msg, AutoSize = true, Margin = new Padding(4, 8, 4, 4) }); }
+            if (msg != null) { tip.RemoveAll(); foreach (var c in list.Controls.Cast<Control>().ToList()) c.Dispose(); list.Controls.Clear(); list.Controls.Add(new Label { Text = msg, AutoSize = true, Margin = new Padding(4, 8, 4, 4) }); }
             UseWaitCursor = b;
         }
 
         void Fill(List<User> us) {
             users = us; Busy(false, null);
             list.SuspendLayout();
+            tip.RemoveAll(); foreach (var c in list.Controls.Cast<Control>().ToList()) c.Dispose();
             list.Controls.Clear();
             foreach (var u in us) {
                 // 読み取る前にローカルへ写す（foreach のキャプチャ）
@@ -133,7 +136,7 @@ namespace NekoUsbEject {
                     b.Text = "閉じる";
                     b.Click += (s, e) => { CloseOne(uu); Rescan(); };
                 }
-                new ToolTip().SetToolTip(label, Logic.Line(u));
+                tip.SetToolTip(label, Logic.Line(u));
                 row.Controls.Add(label); row.Controls.Add(b);
                 list.Controls.Add(row);
             }

@@ -56,8 +56,10 @@ namespace NekoUsbEject.Tests {
         public void ClosingAnAppRescansTheDrive() {
             using (var e = new StandInDrive()) StandInDrive.OnUi(() => {
                 var f = UsersWindow(e);
-                Button(f, "閉じる").PerformClick();
+                var close = Button(f, "閉じる");
+                close.PerformClick();
                 Assert.True(StandInDrive.Until(() => All(f).Any(c => c.Text == "使っているアプリは見つかりませんでした")));
+                Assert.True(close.IsDisposed);
                 Assert.False(Button(f, "全部閉じてはずす").Enabled);
             });
         }
