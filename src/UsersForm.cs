@@ -104,15 +104,21 @@ namespace NekoUsbEject {
             all.Enabled = again.Enabled = !b;
             // A null msg leaves the list as it is; Fill relies on this before rebuilding the list
             // itself.
-            if (msg != null) { tip.RemoveAll(); foreach (var c in list.Controls.Cast<Control>().ToList()) c.Dispose(); list.Controls.Clear(); list.Controls.Add(new Label { Text = msg, AutoSize = true, Margin = new Padding(4, 8, 4, 4) }); }
+            if (msg != null) { Clear(); list.Controls.Add(new Label { Text = msg, AutoSize = true, Margin = new Padding(4, 8, 4, 4) }); }
             UseWaitCursor = b;
+        }
+
+        /// <summary>Empties the list, disposing its old rows and forgetting their tooltips.</summary>
+        void Clear() {
+            tip.RemoveAll();
+            foreach (var c in list.Controls.Cast<Control>().ToList()) c.Dispose();
+            list.Controls.Clear();
         }
 
         void Fill(List<User> us) {
             users = us; Busy(false, null);
             list.SuspendLayout();
-            tip.RemoveAll(); foreach (var c in list.Controls.Cast<Control>().ToList()) c.Dispose();
-            list.Controls.Clear();
+            Clear();
             foreach (var u in us) {
                 // 読み取る前にローカルへ写す（foreach のキャプチャ）
                 var uu = u;
