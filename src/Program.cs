@@ -64,7 +64,7 @@ namespace NekoUsbEject {
         internal static void Fill() {
             menu.Items.Clear();
             var usb = UsbDrives();
-            foreach (var d in usb) { var dd = d; menu.Items.Add(Name(d), null, (s, e) => Eject(dd)); }
+            foreach (var d in usb) menu.Items.Add(Name(d), null, (s, e) => Eject(d));
             if (usb.Count == 0) menu.Items.Add("USB ドライブはありません").Enabled = false;
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("終了", null, (s, e) => Application.Exit());

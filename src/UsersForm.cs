@@ -120,8 +120,6 @@ namespace NekoUsbEject {
             list.SuspendLayout();
             Clear();
             foreach (var u in us) {
-                // 読み取る前にローカルへ写す（foreach のキャプチャ）
-                var uu = u;
                 var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 2, 0, 2) };
                 // The label width follows the list width at fill time, leaving room for the
                 // 110-wide button. It is never less than 240.
@@ -140,7 +138,7 @@ namespace NekoUsbEject {
                     b.Text = "閉じられません"; b.Enabled = false;
                 } else {
                     b.Text = "閉じる";
-                    b.Click += (s, e) => { CloseOne(uu); Rescan(); };
+                    b.Click += (s, e) => { CloseOne(u); Rescan(); };
                 }
                 tip.SetToolTip(label, Logic.Line(u));
                 row.Controls.Add(label); row.Controls.Add(b);
