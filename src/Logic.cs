@@ -92,7 +92,7 @@ namespace NekoUsbEject {
 
         /// <summary>同じ(プロセス・ファイル)の行をまとめ、エクスプローラーの窓を上に、あとはアプリ名の順に並べる。</summary>
         public static List<User> Merge(IEnumerable<User> users) {
-            var out_ = new List<User>();
+            var merged = new List<User>();
             var idx = new Dictionary<string, User>();
             var n = new Dictionary<string, int>();
             foreach (var u in users) {
@@ -110,12 +110,12 @@ namespace NekoUsbEject {
                 // objects.
                 var c = new User { Pid = u.Pid, App = u.App, Title = u.Title, File = u.File,
                                    IsExplorerWindow = u.IsExplorerWindow, IsExe = u.IsExe };
-                idx[u.Key] = c; n[u.Key] = 1; out_.Add(c);
+                idx[u.Key] = c; n[u.Key] = 1; merged.Add(c);
             }
-            foreach (var u in out_)
+            foreach (var u in merged)
                 if (!u.IsExplorerWindow && n[u.Key] > 1) u.File += " ほか" + (n[u.Key] - 1) + "件";
             // Explorer windows sort first, then rows go by app name, ignoring case.
-            return out_.OrderBy(u => u.IsExplorerWindow ? 0 : 1)
+            return merged.OrderBy(u => u.IsExplorerWindow ? 0 : 1)
                        .ThenBy(u => u.App, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
